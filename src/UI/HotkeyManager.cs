@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static DraneRen.MouseOps.Interop.NativeWindow;
 
 namespace DraneRen.MouseOps.UI;
 
@@ -15,8 +16,6 @@ public sealed class HotkeyManager : IDisposable
     private const int ToggleId = 1, StopId = 2, ProbeId = 0xBFFF;
     private const uint WmHotkey = 0x0312;
     private const nuint SubclassId = 1;
-
-    private delegate IntPtr SubclassProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam, nuint id, nuint refData);
 
     private readonly IntPtr _hwnd;
     /// <summary>
@@ -123,15 +122,4 @@ public sealed class HotkeyManager : IDisposable
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool UnregisterHotKey(IntPtr hwnd, int id);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(IntPtr hwnd, SubclassProc proc, nuint id, nuint refData);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(IntPtr hwnd, SubclassProc proc, nuint id);
-
-    [DllImport("comctl32.dll")]
-    private static extern IntPtr DefSubclassProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
 }
