@@ -38,7 +38,7 @@ def generate(path, is_application):
     namespace, _, name = class_name.rpartition(".")
     fields = [f"    internal {type_of(e.tag)} {e.get(f'{{{XAML_NS}}}Name')};"
               for e in root.iter() if e is not root and e.get(f"{{{XAML_NS}}}Name")]
-    lines = ["#nullable disable", f"namespace {namespace};", "", f"partial class {name}", "{", *fields,
+    lines = ["#nullable disable", "#pragma warning disable CS0649", f"namespace {namespace};", "", f"partial class {name}", "{", *fields,
              "", "    public void InitializeComponent() { }"]
     if is_application:
         lines += ["", "    [global::System.STAThread]", "    static void Main(string[] args) =>",

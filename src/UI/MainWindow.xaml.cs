@@ -324,6 +324,9 @@ public sealed partial class MainWindow : Window
         _refreshing = true;
         GhostToggle.IsOn = ghost;
         _refreshing = false;
+        // Every switch of the mode passes through here, so the theme fades to match it.
+        if (ThemeManager.IsGhost != ghost)
+            ThemeManager.ApplyTheme(ghost);
         ModeBannerText.Text = ghost ? "MODE: GHOST (Volatile - In-Memory Only)" : "MODE: PERSISTENT";
     }
 
