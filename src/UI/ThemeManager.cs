@@ -16,6 +16,8 @@ namespace DraneRen.MouseOps.UI
         public static bool IsGhost { get; private set; }
         private static ResourceDictionary? _ghostSource;
         private static ResourceDictionary? _persistentSource;
+        // The last fade; a finished storyboard keeps holding its colours over the brushes' own.
+        private static Storyboard? _fade;
         private static ResourceDictionary GhostSource
         {
             // The dictionary is loaded on first use and then cached for the lifetime of the
@@ -51,6 +53,8 @@ namespace DraneRen.MouseOps.UI
             // With no current Application there are no brushes to update, so IsGhost stays
             // unchanged as well.
             if (app is null) return;
+            // The last fade is stopped so the colours set below are not hidden under its held ones.
+            _fade?.Stop();
             var source = ghostMode ? GhostSource : PersistentSource;
             foreach (var (colorKey, brushKey) in ThemePairs)
             {
@@ -106,7 +110,10 @@ namespace DraneRen.MouseOps.UI
             // An empty storyboard is not started; this happens when the theme file has none of the
             // listed colour keys or no brush is found.
             if (storyboard.Children.Count > 0)
+            {
                 storyboard.Begin();
+                _fade = storyboard;
+            }
 
             // IsGhost changes as soon as the fade begins, not when it finishes.
             IsGhost = ghostMode;
