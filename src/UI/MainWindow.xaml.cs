@@ -858,8 +858,8 @@ public sealed partial class MainWindow : Window
     private void OnRecorderClick(object sender, RoutedEventArgs e)
     {
         // Pressing Space or Enter on a focused Button also raises Click. Without this flag, the
-        // keypress that was just recorded would immediately start a new recording. The flag
-        // swallows exactly one click.
+        // keypress that was just recorded would immediately start a new recording. The flag is set
+        // only when one of those keys was recorded, and swallows exactly one click.
         if (_justCaptured)
         {
             _justCaptured = false;
@@ -905,7 +905,7 @@ public sealed partial class MainWindow : Window
 
         CommitRecorderBinding(isToggle, name);
         StopRecording();
-        _justCaptured = true;
+        _justCaptured = key is Windows.System.VirtualKey.Space or Windows.System.VirtualKey.Enter;
         LoadRecorderTexts();
     }
 
