@@ -58,19 +58,19 @@ namespace DraneRen.MouseOps.UI
             var source = ghostMode ? GhostSource : PersistentSource;
             foreach (var (colorKey, brushKey) in ThemePairs)
             {
-                  // Keys missing from the theme file, or values that are not a Color, are skipped,
-                  // and that brush keeps its current colour.
-                  if (!source.TryGetValue(colorKey, out var color) || color is not Color newColor)
-                      continue;
-                  if (!app.Resources.TryGetValue(brushKey, out var brush))
-                      continue;
-                  // Only SolidColorBrush resources are updated; brushes of any other type under
-                  // these keys stay unchanged.
-                  if (brush is SolidColorBrush solid)
-                      solid.Color = newColor;
-              }
-              IsGhost = ghostMode;
-          }
+                // Keys missing from the theme file, or values that are not a Color, are skipped,
+                // and that brush keeps its current colour.
+                if (!source.TryGetValue(colorKey, out var color) || color is not Color newColor)
+                    continue;
+                if (!app.Resources.TryGetValue(brushKey, out var brush))
+                    continue;
+                // Only SolidColorBrush resources are updated; brushes of any other type under
+                // these keys stay unchanged.
+                if (brush is SolidColorBrush solid)
+                    solid.Color = newColor;
+            }
+            IsGhost = ghostMode;
+        }
         /// <summary>
         /// Применяет тему анимированно: каждый Brush в App.Resources получает ColorAnimation из текущего Color в целевой.
         /// </summary>
