@@ -891,7 +891,7 @@ public sealed partial class MainWindow : Window
         // for example "Ctrl+Alt+...", and keeps waiting for a main key.
         if (IsModifierKey(e.Key))
         {
-            ((sender as Button)!).Content = BuildHotkeyName(0, ReadModifiers()) + "+...";
+            ((Button)sender).Content = BuildHotkeyName(0, ReadModifiers()) + "+...";
             return;
         }
 
@@ -1224,8 +1224,7 @@ public sealed partial class MainWindow : Window
                 beaconX = cursor.X;
                 beaconY = cursor.Y;
             }
-            bool ghost = SharedState.Settings.General.GhostMode;
-            b.Pulse(beaconX, beaconY, ghost);
+            b.Pulse(beaconX, beaconY, SharedState.Settings.General.GhostMode);
         }
     }
 
